@@ -53,6 +53,7 @@ namespace WindowsInstaller
 				SetWizardButtons (WizardButtons.None);
 
 			Cursor = Cursors.WaitCursor;
+			ComponentItemsPanel.Controls.Clear ();
 			// DetectionUI blocks until the initial task finishes, so it runs as a task, not on the
 			// UI thread. If the token is cancelled before these tasks start, they never run.
 			var uiThread = Task.Factory.StartNew (
@@ -126,6 +127,7 @@ namespace WindowsInstaller
 			var item = new ComponentItem (si.Name, si.VersionFull, null, null, null, null);
 			// The indexer replaces an existing entry for the same item instead of throwing.
 			componentItems [si] = item;
+			ComponentItemsPanel.Controls.Add (item);
 			SetComponentItemImageFromResult (item, detectionResult);
 		}
 
@@ -142,6 +144,11 @@ namespace WindowsInstaller
 			var setDetectionMessage = new Action<string> (SetDetectionMessage);
 			// Progress messages come from the detection thread and are marshalled to the label.
 			tasksManager.InitialTaskProgress += (message) => this.Invoke (setDetectionMessage, message);
+			// Each item gets a row before detection runs; its icon follows the detection results.
+			iis.DetectionResultChanged -= SoftwareItemResultChanged;
+			iis.DetectionResultChanged += SoftwareItemResultChanged;
+			foreach (var si in iis.SoftwareItems.Values)
+				Invoke (addSoftwareItemToPanel, si, si.DetectionResult);
 			var task = tasksManager.InitialTask;
 			// With no initial task there is nothing to wait for, and this returns at once.
 			if (task != null)
@@ -235,6 +242,7 @@ namespace WindowsInstaller
 			this.pictureBox1 = new System.Windows.Forms.PictureBox();
 			this.label1 = new System.Windows.Forms.Label();
 			this.DetectionMessage = new System.Windows.Forms.Label();
+			this.ComponentItemsPanel = new System.Windows.Forms.FlowLayoutPanel();
 			((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
 			this.SuspendLayout();
 			// 
@@ -263,8 +271,15 @@ namespace WindowsInstaller
 			// Off so an '&' in progress messages is shown literally rather than as an access key.
 			this.DetectionMessage.UseMnemonic = false;
 			// 
+			// ComponentItemsPanel
+			// 
+			resources.ApplyResources(this.ComponentItemsPanel, "ComponentItemsPanel");
+			this.ComponentItemsPanel.BackColor = System.Drawing.SystemColors.Window;
+			this.ComponentItemsPanel.Name = "ComponentItemsPanel";
+			// 
 			// ComponentDetectionPage
 			// 
+			this.Controls.Add(this.ComponentItemsPanel);
 			this.Controls.Add(this.DetectionMessage);
 			this.Controls.Add(this.label1);
 			this.Controls.Add(this.pictureBox1);
@@ -283,5 +298,6 @@ namespace WindowsInstaller
 		private System.Windows.Forms.PictureBox pictureBox1;
 		private System.Windows.Forms.Label label1;
 		private System.Windows.Forms.Label DetectionMessage;
+		private System.Windows.Forms.FlowLayoutPanel ComponentItemsPanel;
 	}
 }

@@ -13,6 +13,8 @@ using Wizard.UI;
 
 using Xamarin.Web.Installer;
 
+using Installer = Xamarin.Web.Installer.Installer;
+
 namespace WindowsInstaller {
 	public partial class ProductSelectionPage : InstallerInternalWizardPage {
 		/// <summary>

@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -20,6 +21,7 @@ using Xamarin.Analytics;
 using Xamarin.Web.Installer;
 
 using Analytics = Xamarin.Web.Installer.Analytics;
+using Reporting = Xamarin.Web.Installer.Reporting;
 using Resources = WindowsInstaller.resources.WindowsInstaller_Program;
 using Environment = System.Environment;
 using Thread = System.Threading.Thread;
@@ -79,11 +81,11 @@ namespace WindowsInstaller {
 				// elevation.
 				if (!Utilities.WixMode && !UacHelper.IsProcessElevated) {
 					Process process = Process.GetCurrentProcess ();
-					string param = "--user=\"" + Utilities.UserName + "\" --destdir=\"" + Utilities.ActualHomeDirectory + "\"";
+					string param = "--user=" + QuoteArgument (Utilities.UserName) + " --destdir=" + QuoteArgument (Utilities.ActualHomeDirectory);
 					if (!String.IsNullOrEmpty (Utilities.UserSid))
-						param += " --sid=\"" + Utilities.UserSid + "\"";
+						param += " --sid=" + QuoteArgument (Utilities.UserSid);
 					if (!String.IsNullOrEmpty (Utilities.ForcedManifestUrl))
-						param += " --manifest=" + Utilities.ForcedManifestUrl;
+						param += " --manifest=" + QuoteArgument (Utilities.ForcedManifestUrl);
 
 					var startInfo = new ProcessStartInfo (Utilities.GetRealFilePath (process.MainModule.FileName)) {
 						Verb      = "runas",
@@ -171,6 +173,32 @@ namespace WindowsInstaller {
 					instanceMutex = null;
 				}
 			}
+		}
+
+		/// <summary>
+		/// Quotes for the Windows command-line parser: backslashes are doubled only before a quote
+		/// or the closing quote. For example, C:\dir\ becomes "C:\dir\\" and a"b becomes "a\"b".
+		/// Null gives "".
+		/// </summary>
+		static string QuoteArgument (string value)
+		{
+			var sb = new StringBuilder ("\"");
+			int backslashes = 0;
+			foreach (char ch in value ?? String.Empty) {
+				if (ch == '\\') {
+					backslashes++;
+					continue;
+				}
+				if (ch == '"')
+					sb.Append ('\\', backslashes * 2 + 1);
+				else
+					sb.Append ('\\', backslashes);
+				sb.Append (ch);
+				backslashes = 0;
+			}
+			sb.Append ('\\', backslashes * 2);
+			sb.Append ('"');
+			return sb.ToString ();
 		}
 
 		void Application_ThreadException (object sender, ThreadExceptionEventArgs e)

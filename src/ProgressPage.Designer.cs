@@ -19,6 +19,8 @@ namespace WindowsInstaller
 			this.flowLayoutPanel1 = new System.Windows.Forms.FlowLayoutPanel ();
 			this.ProgressPanel = new System.Windows.Forms.FlowLayoutPanel ();
 			this.ProgressBarsPanel = new System.Windows.Forms.FlowLayoutPanel ();
+			this.StatusMessageLine1 = new System.Windows.Forms.Label ();
+			this.StatusMessageLine2 = new System.Windows.Forms.Label ();
 			this.DownloadStatus = new System.Windows.Forms.Label ();
 			this.DownloadProgress = new System.Windows.Forms.ProgressBar ();
 			this.SubtitleLabel = new System.Windows.Forms.LinkLabel ();
@@ -53,7 +55,21 @@ namespace WindowsInstaller
 			// ProgressBarsPanel
 			// 
 			resources.ApplyResources (this.ProgressBarsPanel, "ProgressBarsPanel");
+			this.ProgressBarsPanel.Controls.Add (this.StatusMessageLine1);
+			this.ProgressBarsPanel.Controls.Add (this.StatusMessageLine2);
 			this.ProgressBarsPanel.Name = "ProgressBarsPanel";
+			// 
+			// StatusMessageLine1
+			// 
+			resources.ApplyResources (this.StatusMessageLine1, "StatusMessageLine1");
+			this.StatusMessageLine1.Name = "StatusMessageLine1";
+			this.StatusMessageLine1.UseMnemonic = false;
+			// 
+			// StatusMessageLine2
+			// 
+			resources.ApplyResources (this.StatusMessageLine2, "StatusMessageLine2");
+			this.StatusMessageLine2.Name = "StatusMessageLine2";
+			this.StatusMessageLine2.UseMnemonic = false;
 			// 
 			// DownloadStatus
 			// 
@@ -101,6 +117,8 @@ namespace WindowsInstaller
 		System.Windows.Forms.FlowLayoutPanel flowLayoutPanel1;
 		System.Windows.Forms.FlowLayoutPanel ProgressPanel;
 		System.Windows.Forms.FlowLayoutPanel ProgressBarsPanel;
+		System.Windows.Forms.Label StatusMessageLine1;
+		System.Windows.Forms.Label StatusMessageLine2;
 		System.Windows.Forms.Label DownloadStatus;
 		System.Windows.Forms.ProgressBar DownloadProgress;
 		System.Windows.Forms.LinkLabel SubtitleLabel;

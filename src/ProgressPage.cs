@@ -16,6 +16,9 @@ using Xamarin.Web.Installer;
 using WindowsInstaller.resources;
 using Wizard.UI;
 
+using Installer = Xamarin.Web.Installer.Installer;
+using Reporting = Xamarin.Web.Installer.Reporting;
+
 namespace WindowsInstaller
 {
 	public partial class ProgressPage : InstallerInternalWizardPage
@@ -547,6 +550,35 @@ namespace WindowsInstaller
 				installationState.ErrorContext = new ErrorContext { ReturnToPage = "ProgressPage" };
 				e.NewPage = "ErrorPage";
 			}
+		}
+
+		void ShowStatusMessageLine1 (string format, params object[] args)
+		{
+			ShowStatusMessage (StatusMessageLine1, format, args);
+		}
+
+		void ShowStatusMessageLine2 (string format, params object[] args)
+		{
+			ShowStatusMessage (StatusMessageLine2, format, args);
+		}
+
+		/// <summary>
+		/// Text without arguments is shown as it is, so braces in an already formatted line stay.
+		/// </summary>
+		static void ShowStatusMessage (Label line, string format, object[] args)
+		{
+			line.Text = args.Length == 0 ? format : String.Format (format, args);
+			line.Show ();
+		}
+
+		void HideStatusMessageLine1 ()
+		{
+			StatusMessageLine1.Hide ();
+		}
+
+		void HideStatusMessageLine2 ()
+		{
+			StatusMessageLine2.Hide ();
 		}
 
 		void SubtitleLabel_LinkClicked (object sender, LinkLabelLinkClickedEventArgs e)
