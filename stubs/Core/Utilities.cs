@@ -164,7 +164,11 @@ namespace Xamarin.Web.Installer
 		public static void OpenUrlInDefaultBrowser (string url)
 		{
 			try {
-				Process.Start (url);
+				// Mono's shell execute finds no opener for a file or URL: on Unix the desktop's own is asked.
+				if (Environment.OSVersion.Platform == PlatformID.Unix)
+					Process.Start (new ProcessStartInfo ("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+				else
+					Process.Start (url);
 			} catch (Exception ex) {
 				Log.Exception ("Failed to open {0}", ex, url);
 			}
