@@ -291,6 +291,9 @@ namespace WindowsInstaller.Tests
 					Assert.False (s.Visible ("YouAreNowReady"));
 					s.Click ("ViewLog");
 					Session.WaitUntil (() => site.Calls.Contains ("xdg-open " + Session.LogPath), "the log opened");
+					string log = s.End ();
+					Assert.Contains ("Analytics event 'installCrashed'", log);
+					Assert.Matches ("Installation status: (Failed|Failure)", log);
 				}
 			}
 		}
