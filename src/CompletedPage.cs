@@ -71,7 +71,7 @@ namespace WindowsInstaller
 			} else {
 				this.HaveEverythingAlready.Hide ();
 				this.YouAreNowReady.Show ();
-				this.LaunchMonoDevelop.Hide ();
+				this.LaunchMonoDevelop.Visible = File.Exists (monoDevelopPath);
 				this.ErrorsOccuredLabel.Hide ();
 			}
 

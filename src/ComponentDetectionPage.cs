@@ -57,9 +57,10 @@ namespace WindowsInstaller
 			// DetectionUI blocks until the initial task finishes, so it runs as a task, not on the
 			// UI thread. If the token is cancelled before these tasks start, they never run.
 			var uiThread = Task.Factory.StartNew (
-				state => DetectionUI (),
+				() => DetectionUI (),
 				iis.CancellationToken,
-				TaskCreationOptions.PreferFairness
+				TaskCreationOptions.PreferFairness,
+				TaskScheduler.Current
 			);
 			// DetectionComplete touches controls only through Invoke, so it need not run on the UI
 			// thread.
@@ -141,9 +142,10 @@ namespace WindowsInstaller
 			Log.Debug ("Waiting for initial task to complete.");
 			var iis = InstallationState.Instance;
 			var tasksManager = TasksManager.Instance;
-			var setDetectionMessage = new Action<string> (SetDetectionMessage);
-			// Progress messages come from the detection thread and are marshalled to the label.
-			tasksManager.InitialTaskProgress += (message) => this.Invoke (setDetectionMessage, message);
+			// Progress messages come from the detection thread and are marshalled to the label;
+			// showing the page again does not add a second handler.
+			tasksManager.InitialTaskProgress -= InitialTaskProgressChanged;
+			tasksManager.InitialTaskProgress += InitialTaskProgressChanged;
 			// Each item gets a row before detection runs; its icon follows the detection results.
 			iis.DetectionResultChanged -= SoftwareItemResultChanged;
 			iis.DetectionResultChanged += SoftwareItemResultChanged;
@@ -155,6 +157,11 @@ namespace WindowsInstaller
 				tasksManager.WaitForTask (task, "Initial");
 		}
 		
+		private void InitialTaskProgressChanged (string message)
+		{
+			this.Invoke (new Action<string> (SetDetectionMessage), message);
+		}
+
 		private void SoftwareItemResultChanged (object sender, Xamarin.Web.Installer.Installer.SoftwareItemDetectionResultChangeEventArgs args)
 		{
 			Log.Debug ("Detection result for software item '{0}' changed to '{1}'", args.SoftwareItem.Name, args.SoftwareItem.DetectionResult);

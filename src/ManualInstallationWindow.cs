@@ -210,7 +210,7 @@ namespace WindowsInstaller
 
 		/// <summary>
 		/// Opens Explorer on the folder the link names, or on the containing folder when the link
-		/// names an existing file.
+		/// names an existing file or, in file mode, a missing one.
 		/// </summary>
 		void OpenInExplorer (Uri url)
 		{
@@ -223,9 +223,9 @@ namespace WindowsInstaller
 			bool shouldBeFile = false;
 
 			Utilities.ForEachQueryVariable (url.Query, arg => {
-				if (arg.StartsWith ("dir=", StringComparison.Ordinal) || arg.Length < 8) {
+				if (arg.StartsWith ("dir=", StringComparison.Ordinal)) {
 					shouldBeDir &= !Utilities.QueryVariableEquals (arg, "0");
-				} else if (arg.StartsWith ("file=", StringComparison.Ordinal) || arg.Length < 8) {
+				} else if (arg.StartsWith ("file=", StringComparison.Ordinal)) {
 					shouldBeFile |= Utilities.QueryVariableEquals (arg, "1");
 				}
 			});
@@ -262,8 +262,9 @@ namespace WindowsInstaller
 				}
 			}
 
-			// isFile reflects the file system as it was before any directory was created above.
-			if (isFile) {
+			// isFile reflects the file system as it was before any directory was created above; a
+			// missing file in file mode is revealed through the parent created for it.
+			if (isFile || (!isDir && shouldBeFile)) {
 				explorerPath = Path.GetDirectoryName (path);
 			} else {
 				explorerPath = path;

@@ -41,13 +41,13 @@ namespace WindowsInstaller
 		{
 			InstallationState.Instance.IgnoreDiskSpace = ContinueAnyway.Checked;
 
-			// When no drive is short, the Next button is left as it is.
+			// When no drive is short, the Next button is left as it is; otherwise it follows the box.
 			if (!FillDiskSpace ())
 				return;
 
 			WizardSheet sheet = GetWizard ();
 			if (sheet != null)
-				sheet.NextButton.Enabled = false;
+				sheet.NextButton.Enabled = ContinueAnyway.Checked;
 		}
 
 		/// <summary>

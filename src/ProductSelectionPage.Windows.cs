@@ -132,12 +132,13 @@ namespace WindowsInstaller {
 					return;
 				
 				// Toggling a parent enables and checks, or disables and clears, all its
-				// sub-options together.
+				// sub-options together, and each option's Selected flag follows its row.
 				foreach (var subproduct in product.SubProducts) {
 					if (subproduct == null)
 						continue;
 					subproduct.Enabled = active;
 					subproduct.IsSelected = active;
+					subproduct.SelectionOption.Selected = subproduct.IsSelected;
 				}
 			}
 			

@@ -35,9 +35,10 @@ namespace WindowsInstaller {
 
 			selectedProducts = 0;
 			int top = 0;
-			// Clearing first keeps rows from piling up when the page is shown again, and top
-			// restarts at 0 so rows stack from the panel's top edge.
-			ProductsPanel.Controls.Clear ();
+			// Disposing the old rows first keeps them from piling up when the page is shown again,
+			// and top restarts at 0 so rows stack from the panel's top edge.
+			while (ProductsPanel.Controls.Count > 0)
+				ProductsPanel.Controls [0].Dispose ();
 			foreach (var kvp in installationState.SoftwareItems) {
 				Installer.ISoftwareItem si = kvp.Value;
 				if (si == null || !si.IsSelectable)
@@ -130,13 +131,14 @@ namespace WindowsInstaller {
 				if (!product.HasSubProducts)
 					return;
 
-				// Sub-rows get only their enabled and selected display state here; the options'
-				// own Selected flags are not written in this loop.
+				// Sub-rows follow the item's row, and each option's Selected flag follows its row, so
+				// the options shown checked are the ones installed.
 				foreach (SelectableProduct subProduct in product.SubProducts) {
 					if (subProduct == null)
 						continue;
 					subProduct.Enabled = selected;
 					subProduct.IsSelected = selected;
+					subProduct.SelectionOption.Selected = subProduct.IsSelected;
 				}
 			}
 

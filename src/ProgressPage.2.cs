@@ -87,8 +87,8 @@ namespace WindowsInstaller
 			TasksManager tasksManager = TasksManager.Instance;
 			DownloadService downloadService = tasksManager.DownloadService;
 
-			// These handlers are added on every call, including each retry, while
-			// InstallationComplete removes only ProgressUpdate.
+			// These handlers are added on every call, including each retry, and
+			// InstallationComplete removes them again.
 			downloadService.ProgressUpdate += DownloadProgressUpdate;
 			downloadService.DownloadStart += DownloadService_DownloadStart;
 			downloadService.DownloadEnd += DownloadService_DownloadEnd;
@@ -127,10 +127,10 @@ namespace WindowsInstaller
 				itemPanelParent.Controls.Add (itemIcon);
 			}
 
-			var task = Task.Factory.StartNew (t => {
+			var task = Task.Factory.StartNew (() => {
 				Log.Debug ("Starting installation task.");
 				InstallationWorker ();
-			}, state.CancellationToken, TaskCreationOptions.PreferFairness | TaskCreationOptions.AttachedToParent);
+			}, state.CancellationToken, TaskCreationOptions.PreferFairness | TaskCreationOptions.AttachedToParent, TaskScheduler.Current);
 
 			// The continuation marshals back to the UI thread with Invoke, since
 			// InstallationComplete touches controls. It is registered with the same cancellation
@@ -291,6 +291,8 @@ namespace WindowsInstaller
 			HideStatusMessageLine2 ();
 
 			TasksManager.Instance.DownloadService.ProgressUpdate -= DownloadProgressUpdate;
+			TasksManager.Instance.DownloadService.DownloadStart -= DownloadService_DownloadStart;
+			TasksManager.Instance.DownloadService.DownloadEnd -= DownloadService_DownloadEnd;
 
 			var state = InstallationState.Instance;
 			Installer.ISoftwareItem item;
@@ -444,6 +446,8 @@ namespace WindowsInstaller
 					}
 				}
 
+				// The loop leaves attempt one past maxAttempts when it ran out by its condition.
+				attempt = Math.Min (attempt, maxAttempts);
 				if (!lastItemResult) {
 					Utilities.LogStatus (Installer.Reporting.InstallationStatus.Error);
 					Exception exToReport;
@@ -457,9 +461,8 @@ namespace WindowsInstaller
 
 					var errorService = ErrorService.Instance;
 					if (exToReport != null) {
-						// attempt is one past maxAttempts when the loop ran out by its condition,
-						// so the count shown can be 4 after three false results; it equals the
-						// attempt number when an exception broke out.
+						// attempt was brought back to maxAttempts after the loop, so the count
+						// shown is the number of attempts made.
 						bool singleAttempt = attempt <= 1;
 						var args = new List<object> ();
 						args.Add (item.Name);
@@ -507,6 +510,8 @@ namespace WindowsInstaller
 		void RetryOperations_Click (object sender, EventArgs e)
 		{
 			Log.Info ("User requested to retry installation of software items.");
+			// As on activation, the buttons stay disabled until InstallationComplete.
+			SetWizardButtons (WizardButtons.None);
 			ProcessSoftwareItems ();
 		}
 

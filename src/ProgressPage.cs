@@ -67,9 +67,9 @@ namespace WindowsInstaller
 
 		/// <summary>
 		/// Runs on the UI thread, both on activation and from the retry button, so it first resets
-		/// the shared failure state and clears the icons from any earlier run. ProgressUpdate is
-		/// removed again in InstallationComplete, so a retry does not leave two of those handlers
-		/// attached.
+		/// the shared failure state and clears the icons from any earlier run. The download
+		/// handlers are removed again in InstallationComplete, so a retry does not leave two of
+		/// them attached.
 		/// </summary>
 		void ProcessSoftwareItems ()
 		{
@@ -139,10 +139,10 @@ namespace WindowsInstaller
 
 			// The installation runs off the UI thread. If the shared cancellation token is already
 			// cancelled, the task does not run.
-			var task = Task.Factory.StartNew (t => {
+			var task = Task.Factory.StartNew (() => {
 				Log.Debug ("Starting installation task.");
 				InstallationWorker ();
-			}, installationState.CancellationToken, TaskCreationOptions.PreferFairness | TaskCreationOptions.AttachedToParent);
+			}, installationState.CancellationToken, TaskCreationOptions.PreferFairness | TaskCreationOptions.AttachedToParent, TaskScheduler.Current);
 
 			// This continuation runs whether the worker finished or threw. It is cancelled with
 			// the same token, and in that case InstallationComplete is never called. Invoke moves
@@ -322,6 +322,8 @@ namespace WindowsInstaller
 			HideStatusMessageLine1 ();
 			HideStatusMessageLine2 ();
 			TasksManager.Instance.DownloadService.ProgressUpdate -= DownloadProgressUpdate;
+			TasksManager.Instance.DownloadService.DownloadStart -= DownloadService_DownloadStart;
+			TasksManager.Instance.DownloadService.DownloadEnd -= DownloadService_DownloadEnd;
 
 			var installationState = InstallationState.Instance;
 
@@ -464,6 +466,8 @@ namespace WindowsInstaller
 						Log.Info ("Retrying installation (attempt #{0}, {1} to go)", retryCount, 3 - retryCount);
 					}
 				}
+				// Three false results leave retryCount one past the last attempt.
+				retryCount = Math.Min (retryCount, 3);
 				// One exception is reported as is, and several are wrapped in an
 				// AggregateException. The format arguments are the item name, then the exception
 				// type for a single exception, then retryCount for the "attempts" templates.
@@ -539,6 +543,8 @@ namespace WindowsInstaller
 		void RetryOperations_Click (object sender, EventArgs e)
 		{
 			Log.Info ("User requested to retry installation of software items.");
+			// As on activation, the buttons stay disabled until InstallationComplete.
+			this.SetWizardButtons (WizardButtons.None);
 			ProcessSoftwareItems ();
 		}
 

@@ -26,11 +26,12 @@ namespace WindowsInstaller
 			InstallationState installationState = InstallationState.Instance;
 			ISoftwareItem si;
 
-			// Items are queued before StartDownloads so the run covers them. DownloadsEnqueued
-			// stops an item being queued twice when the page is shown again.
+			// Items are queued before StartDownloads so the run covers them; selectable items the
+			// user deselected are not. DownloadsEnqueued stops an item being queued twice when the
+			// page is shown again.
 			foreach (var kvp in installationState.SoftwareItems) {
 				si = kvp.Value;
-				if (si != null && si.NeedsInstall && !si.DownloadsEnqueued)
+				if (si != null && si.NeedsInstall && (!si.IsSelectable || si.SelectedForInstallation) && !si.DownloadsEnqueued)
 					si.EnqueueDownloads ();
 			}
 			

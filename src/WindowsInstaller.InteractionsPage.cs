@@ -206,7 +206,7 @@ namespace WindowsInstaller
 			// interactions finish.
 			foreach (var kvp in installationState.SoftwareItems) {
 				si = kvp.Value;
-				if (si != null && si.NeedsInstall && !si.DownloadsEnqueued)
+				if (si != null && si.NeedsInstall && (!si.IsSelectable || si.SelectedForInstallation) && !si.DownloadsEnqueued)
 					si.EnqueueDownloads ();
 			}
 		}

@@ -144,6 +144,9 @@ namespace WindowsInstaller.Tests
 					Assert.False (sdk.SelectionOptions [0].Selected);
 					s.Click (s.Find ("ProductCheckBox", rows [2]));
 					Session.WaitUntil (() => sdk.SelectionOptions [1].Selected, "iOS selected");
+					s.Click (s.Find ("ProductCheckBox", rows [0]));
+					s.Click (s.Find ("ProductCheckBox", rows [0]));
+					Assert.True (s.Ui (() => ((SelectableProduct) rows [1]).IsSelected && sdk.SelectionOptions [0].Selected));
 					s.Next ();
 					s.WaitPage ("InstallInfoPage");
 				}
@@ -243,9 +246,11 @@ namespace WindowsInstaller.Tests
 				using (var s = new Session (site)) {
 					s.ToDetection ();
 					s.WaitPage ("InstallInfoPage");
+					InstallationState.Instance.MonoDevelopPath = site.Manifest;
 					s.Next ();
 					s.WaitPage ("CompletedPage");
 					Assert.True (s.Visible ("YouAreNowReady"));
+					Assert.True (s.Visible ("LaunchMonoDevelop"));
 					Assert.Equal ("content of b.zip", File.ReadAllText (Path.Combine (site.Home, "b", "files", "b.txt")));
 					Assert.Equal ("1.0", File.ReadAllText (Path.Combine (site.Home, "a", "VERSION")));
 					var progress = s.Ui (() => s.Wizard.Pages.First (p => p.Name == "ProgressPage"));
@@ -270,7 +275,9 @@ namespace WindowsInstaller.Tests
 					Assert.Contains ("Retrying installation (attempt #3", s.Log);
 					Assert.Single (InstallationState.Instance.PostedErrors);
 					site.Archive ("a.zip");
-					s.Click ("RetryOperations");
+					var retry = s.Find ("RetryOperations");
+					Assert.True (s.Read (s.Wizard.NextButton, c => c.Enabled));
+					Assert.False (s.Ui (() => { Session.Call (retry, "OnClick", EventArgs.Empty); return s.Wizard.NextButton.Enabled; }));
 					s.WaitPage ("CompletedPage");
 					Assert.True (File.Exists (Path.Combine (site.Home, "a", "files", "a.txt")));
 				}
@@ -324,6 +331,7 @@ namespace WindowsInstaller.Tests
 		{
 			using (var site = new Site ().Item ("a", "<run path=\"setup\" />").Item ("b").Installed ("b")) {
 				site.Write ();
+				File.Delete (Path.Combine (site.Root, "a.zip"));
 				using (var s = new Session (site)) {
 					s.ToDetection ();
 					s.WaitPage ("InstallInfoPage");
@@ -338,12 +346,17 @@ namespace WindowsInstaller.Tests
 					Assert.Contains ("Item a", html);
 					Assert.DoesNotContain ("Item b", html);
 					var links = System.Text.RegularExpressions.Regex.Matches (html, "href=\"((?:fileopen|run):[^\"]+)\"").Cast<System.Text.RegularExpressions.Match> ().Select (m => System.Net.WebUtility.HtmlDecode (m.Groups [1].Value)).ToList ();
-					Assert.Equal (2, links.Count);
+					Assert.Equal (3, links.Count);
+					string archive = new Uri (links [0]).LocalPath.Substring (1);
+					File.Delete (archive);
 					s.Ui (() => browser.Navigate (links [0]));
+					Assert.False (Directory.Exists (archive));
+					Assert.Contains ("explorer.exe " + Path.GetDirectoryName (archive) + "/\n", site.Calls);
+					s.Ui (() => browser.Navigate (links [1]));
 					Assert.True (Directory.Exists (Path.Combine (site.Home, "a")));
 					Assert.Contains ("explorer.exe " + Path.Combine (site.Home, "a") + "/", site.Calls);
 					site.FakeProgram ("setup", Path.Combine (site.Home, "a"));
-					s.Ui (() => browser.Navigate (links [1]));
+					s.Ui (() => browser.Navigate (links [2]));
 					Assert.Contains ("setup", site.Calls.Replace ("explorer.exe", ""));
 					s.Click (s.Find ("OpenLogButton", window));
 					Session.WaitUntil (() => site.Calls.Contains ("xdg-open " + Session.LogPath), "the log opened");

@@ -13,7 +13,8 @@ using Xamarin.Web.Installer.Installer;
 namespace Xamarin.Web.Installer
 {
 	/// <summary>
-	/// Writes, per item, its download links, a fileopen: link to the folder its archives go to
+	/// Writes, per item, its download links with a fileopen: link that reveals each downloaded
+	/// archive, a fileopen: link to the folder its archives go to
 	/// and, when the manifest names one, a run: link to its setup program, and remembers them.
 	/// </summary>
 	public class InstallationDocsRenderer
@@ -28,7 +29,7 @@ namespace Xamarin.Web.Installer
 			foreach (var item in items.OfType<SoftwareItem> ()) {
 				writer.WriteLine ("<h2>{0} {1}</h2><ol>", WebUtility.HtmlEncode (item.Name), WebUtility.HtmlEncode (item.VersionFull));
 				foreach (var archive in item.Archives)
-					writer.WriteLine ("<li>Download {0}</li>", Link (archive.Url.ToString (), Path.GetFileName (archive.Url.LocalPath)));
+					writer.WriteLine ("<li>Download {0} to {1}</li>", Link (archive.Url.ToString (), Path.GetFileName (archive.Url.LocalPath)), Link ("fileopen:///" + UrlPath (archive.CachePath) + "?dir=0&file=1", archive.CachePath));
 				writer.WriteLine ("<li>Extract it into {0}</li>", Link ("fileopen:///" + UrlPath (item.InstallDirectory) + "?dir=1", item.InstallDirectory));
 				if (item.RunPath != null) {
 					string run = Path.Combine (item.InstallDirectory, item.RunPath);
