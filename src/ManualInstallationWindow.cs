@@ -41,7 +41,7 @@ namespace WindowsInstaller
 		/// <summary>
 		/// Created in the constructor, sized to BrowserPanel at that moment and added to it.
 		/// </summary>
-		WebBrowser2 browser;
+		WebBrowser browser;
 		/// <summary>
 		/// Stays null when rendering throws, which makes IsKnownUrl return false for every link.
 		/// </summary>
@@ -67,7 +67,7 @@ namespace WindowsInstaller
 			intro.Append ("Please follow the steps outlined below in order to install the missing software.");
 			IntroLabel.Text = intro.ToString ();
 
-			this.browser = new WebBrowser2 {
+			this.browser = new WebBrowser {
 				Location = new Point (0, 0),
 				Size = new Size (BrowserPanel.Width, BrowserPanel.Height),
 				AllowNavigation = true
@@ -107,7 +107,7 @@ namespace WindowsInstaller
 		/// Loads about:blank first and pumps the message loop until its document body exists,
 		/// because OpenNew and Write need a live document; the call blocks until then.
 		/// </summary>
-		void LoadHTML (WebBrowser2 browser, string html)
+		void LoadHTML (WebBrowser browser, string html)
 		{
 			if (browser == null) {
 				throw new ArgumentNullException ("browser");

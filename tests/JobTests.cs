@@ -341,7 +341,7 @@ namespace WindowsInstaller.Tests
 					});
 					var window = Session.Forms<ManualInstallationWindow> ().Single ();
 					Assert.DoesNotContain ("An error", s.Text ("IntroLabel", window));
-					var browser = (WebBrowser2) s.Find ("BrowserPanel", window).Controls [0];
+					var browser = (WebBrowser) s.Find ("BrowserPanel", window).Controls [0];
 					string html = s.Read (browser, c => ((WebBrowser) c).DocumentText);
 					Assert.Contains ("Item a", html);
 					Assert.DoesNotContain ("Item b", html);
