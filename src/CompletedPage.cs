@@ -135,8 +135,6 @@ namespace WindowsInstaller
 
 		void RunIDE (string name, string path)
 		{
-			var iis = InstallationState.Instance;
-
 			try {
 				Cursor = Cursors.WaitCursor;
 				// The replacement changes the label text itself, so after the first call the
@@ -194,7 +192,7 @@ namespace WindowsInstaller
 			// 
 			// Sidebar
 			// 
-			((System.Windows.Forms.Control)(this.Sidebar)).BackgroundImage = global::WindowsInstaller.Properties.Resources.Welcome;
+			this.Sidebar.BackgroundImage = global::WindowsInstaller.Properties.Resources.Welcome;
 			resources.ApplyResources(this.Sidebar, "Sidebar");
 			// 
 			// label1

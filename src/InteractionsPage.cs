@@ -131,7 +131,6 @@ namespace WindowsInstaller
 
 			ToggleNavButtons ();
 			
-			int lastInteractionIdx = currentInteraction;
 			IUserInteractionState cs = currentInteraction < 0 ? null : interactions [currentInteraction];
 			if (cs != null && !cs.IsCompleted ())
 				return false;

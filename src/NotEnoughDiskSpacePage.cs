@@ -108,8 +108,8 @@ namespace WindowsInstaller
 
 			ErrorContext ctx = InstallationState.Instance.ErrorContext;
 			// The return target is used only when ReturnToPage is a non-empty string; a missing
-			// context or a value of another type sends the wizard to "InstallInfoPage".
-			string returnTo = ctx?.ReturnToPage as string;
+			// context or an empty name sends the wizard to "InstallInfoPage".
+			string returnTo = ctx?.ReturnToPage;
 			if (String.IsNullOrEmpty (returnTo)) {
 				e.NewPage = "InstallInfoPage";
 				return;

@@ -161,7 +161,6 @@ namespace WindowsInstaller {
 				Analytics.Stop ();
 
 				if (installState.CancellationTokenSource != null) {
-					var dummy = installState.CancellationToken;
 					// Cancels only when a token source exists and its token can be cancelled.
 					if (installState.CancellationToken.CanBeCanceled)
 						installState.CancellationTokenSource.Cancel ();

@@ -347,7 +347,7 @@ namespace WindowsInstaller
 
 			// Installing two softwares it will steps at 50%, three: 33.3%, four: 25%
 			//
-			int increment = 100 / (int)state.NumberOfInstallations;
+			int increment = 100 / state.NumberOfInstallations;
 			int ni = 0;
 			string itemName = null;
 			PictureWithOverlay itemIcon = null;

@@ -50,17 +50,15 @@ namespace WindowsInstaller
 		}
 
 		/// <summary>
-		/// GetWizard must return a WizardSheet; otherwise wizard is null and reading its Text
+		/// The page must be hosted in a wizard; otherwise wizard is null and reading its Text
 		/// throws. All wizard buttons are disabled while installing, but Cancel stays visible.
 		/// </summary>
 		void ProgressPage_SetActive (object sender, System.ComponentModel.CancelEventArgs e)
 		{
 			this.SetWizardButtons (WizardButtons.None);
-			wizard = GetWizard () as WizardSheet;
+			wizard = GetWizard ();
 			originalWizardTitle = wizard.Text;
 			wizard.CancelButton.Show ();
-
-			var installationState = InstallationState.Instance;
 
 			ProcessSoftwareItems ();
 		}
@@ -90,7 +88,6 @@ namespace WindowsInstaller
 			installationState.ErrorContext = null;
 
 			Installer.ISoftwareItem softwareItem;
-			var ProgressPanel = this.ProgressPanel;
 			ProgressPanel.Controls.Clear ();
 
 			var service = TasksManager.Instance.DownloadService;
@@ -372,7 +369,7 @@ namespace WindowsInstaller
 			Installer.ISoftwareItem softwareItem;
 			PictureWithOverlay pwo = null;
 			bool result = false;
-			int percentStep = 100 / (int)installationState.NumberOfInstallations;
+			int percentStep = 100 / installationState.NumberOfInstallations;
 			int currentPercent = 0;
 			string softwareItemName = null;
 
@@ -482,8 +479,6 @@ namespace WindowsInstaller
 							exception = new AggregateException (WindowsInstaller_ProgressPage.Installation_ErrorsPresent, exceptions.ToArray ());
 					} else
 						exception = null;
-
-					var errorService = ErrorService.Instance;
 
 					string message;
 					if (exception != null) {

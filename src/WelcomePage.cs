@@ -39,7 +39,7 @@ namespace WindowsInstaller
 			// 
 			// Sidebar
 			// 
-			((System.Windows.Forms.Control)(this.Sidebar)).BackgroundImage = global::WindowsInstaller.Properties.Resources.Welcome;
+			this.Sidebar.BackgroundImage = global::WindowsInstaller.Properties.Resources.Welcome;
 			// 
 			// WelcomeText
 			// 
