@@ -56,7 +56,7 @@ namespace WindowsInstaller
 			ComponentItemsPanel.Controls.Clear ();
 			// DetectionUI blocks until the initial task finishes, so it runs as a task, not on the
 			// UI thread. If the token is cancelled before these tasks start, they never run.
-			var uiThread = Task.Factory.StartNew (
+			var detectionTask = Task.Factory.StartNew (
 				() => DetectionUI (),
 				iis.CancellationToken,
 				TaskCreationOptions.PreferFairness,
@@ -64,7 +64,7 @@ namespace WindowsInstaller
 			);
 			// DetectionComplete touches controls only through Invoke, so it need not run on the UI
 			// thread.
-			uiThread.ContinueWith (
+			detectionTask.ContinueWith (
 				t => DetectionComplete (),
 				iis.CancellationToken,
 				TaskContinuationOptions.PreferFairness,
@@ -211,9 +211,9 @@ namespace WindowsInstaller
 		/// </summary>
 		private string GetNextPageName ()
 		{
-			var errd = InstallationState.Instance;
-			if (errd.DetectionException != null) {
-				Log.Exception ("Detection completed with exception.", errd.DetectionException);
+			var iis = InstallationState.Instance;
+			if (iis.DetectionException != null) {
+				Log.Exception ("Detection completed with exception.", iis.DetectionException);
 				InstallationState.Instance.ErrorContext = new ErrorContext {ReturnToPage = "ComponentDetectionPage", ErrorSummary = Resources.DetectionFailed_Summary};
 				return "ErrorPage";
 			}
@@ -223,9 +223,9 @@ namespace WindowsInstaller
 				return "CompletedPage";
 			}
 
-			var il = errd.SoftwareItems.Values.Where (si => si != null && si.IsSelectable && si.NeedsInstall).ToList ();
+			var selectableItems = iis.SoftwareItems.Values.Where (si => si != null && si.IsSelectable && si.NeedsInstall).ToList ();
 
-			if (il != null && il.Count > 0)
+			if (selectableItems != null && selectableItems.Count > 0)
 				return "ProductSelectionPage";
 
 			if (InstallationState.Instance.UserInteractionNeeded) {

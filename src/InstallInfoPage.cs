@@ -109,18 +109,18 @@ namespace WindowsInstaller
 			// The license page is shown only if an item to install has a license that is not blank
 			// and not yet shown. Otherwise the wizard goes straight to progress.
 			var licences = InstallationState.Instance.LicenseItems;
-			var showNext = false;
+			var showLicense = false;
 			if (licences != null && licences.Count > 0) {
 				foreach (var si in licences) {
 					if (si != null && si.NeedsInstall && !si.LicenseShown && !string.IsNullOrWhiteSpace (si.License)) {
-						showNext = true;
+						showLicense = true;
 						break;
 					}
 				}
 			}
-			if (!showNext)
+			if (!showLicense)
 				Log.Debug ("No software item needs its license to be accepted. Skipping the licenses page.");
-			e.NewPage = showNext ? "LicensePage" : "ProgressPage";
+			e.NewPage = showLicense ? "LicensePage" : "ProgressPage";
 		}
 
 		private void InstallInfoPage_WizardBack(object sender, WizardPageEventArgs e)

@@ -82,7 +82,7 @@ namespace WindowsInstaller
 				// The separator sets the custom entry apart from the standard system menu
 				// commands.
 				AppendMenu (systemMenu, MF_SEPARATOR, 0, String.Empty);
-				AppendMenu (systemMenu, SHOW_MANUAL_INSTRUCTIONS_MENU_ID, SHOW_MANUAL_INSTRUCTIONS_MENU_ID, "&Manual installation instructions");
+				AppendMenu (systemMenu, MF_STRING | MF_GRAYED, SHOW_MANUAL_INSTRUCTIONS_MENU_ID, "&Manual installation instructions");
 			}));
 		}
 

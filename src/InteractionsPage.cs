@@ -47,12 +47,12 @@ namespace WindowsInstaller
 			}
 
 			interactions = new List<IUserInteractionState>();
-			foreach (IUserInteractionState iuIstate in state.UserInteractions) {
-				if (iuIstate == null || !iuIstate.IsVisible()) {
+			foreach (IUserInteractionState interaction in state.UserInteractions) {
+				if (interaction == null || !interaction.IsVisible()) {
 					continue;
 				}
 				
-				interactions.Add(iuIstate);
+				interactions.Add(interaction);
 			}
 
 			// With currentInteraction at -1 this hides Back on the first interaction.
@@ -131,8 +131,8 @@ namespace WindowsInstaller
 
 			ToggleNavButtons ();
 			
-			IUserInteractionState cs = currentInteraction < 0 ? null : interactions [currentInteraction];
-			if (cs != null && !cs.IsCompleted ())
+			IUserInteractionState interaction = currentInteraction < 0 ? null : interactions [currentInteraction];
+			if (interaction != null && !interaction.IsCompleted ())
 				return false;
 			
 			ISoftwareItem si;
@@ -153,18 +153,18 @@ namespace WindowsInstaller
 
 				if (currentInteraction < 0 || currentInteraction >= interactions.Count) {
 					// Leaving the list also tells the owner its interaction is done.
-					NotifyOwner (cs);
+					NotifyOwner (interaction);
 					return true;
 				}
 				
 				// An entry identical to the one just left is stepped over rather than shown again.
-				if (interactions [currentInteraction] != cs) {
-					NotifyOwner (cs);
-					cs = interactions [currentInteraction];
-					if (!cs.IsVisible ())
+				if (interactions [currentInteraction] != interaction) {
+					NotifyOwner (interaction);
+					interaction = interactions [currentInteraction];
+					if (!interaction.IsVisible ())
 						continue;
 					
-					si = cs.Owner;
+					si = interaction.Owner;
 					if (si != null && si.UserInteractionRequired && (!si.IsSelectable || si.SelectedForInstallation))
 						break;
 				}
@@ -172,12 +172,12 @@ namespace WindowsInstaller
 			
 			// An interaction that is already complete on arrival is reported to its owner straight
 			// away.
-			if (cs.IsCompleted ())
-				NotifyOwner (cs);
+			if (interaction.IsCompleted ())
+				NotifyOwner (interaction);
 			
 			InstallationState state = InstallationState.Instance;
 			try {
-				ActivateInteraction (cs);
+				ActivateInteraction (interaction);
 			} catch (Exception ex) {
 				Log.Exception ("Exception during user interaction for software item {0}", ex, si.Name);
 				// A failure marks the installation failed and lets navigation continue rather than

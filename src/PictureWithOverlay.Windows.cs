@@ -156,10 +156,10 @@ namespace WindowsInstaller {
 
 			// The badge sits 3 pixels in from the bottom-right corner. A 24x24 badge on a 101x96
 			// control is drawn at (74, 69).
-			int row = ClientRectangle.Bottom - currentOverlay.Height - 3;
-			int col = ClientRectangle.Right -  currentOverlay.Width - 3;
+			int overlayTop = ClientRectangle.Bottom - currentOverlay.Height - 3;
+			int overlayLeft = ClientRectangle.Right -  currentOverlay.Width - 3;
 
-			e.Graphics.DrawImage (currentOverlay, new Point (col, row));
+			e.Graphics.DrawImage (currentOverlay, new Point (overlayLeft, overlayTop));
 		}
 
 		protected override void Dispose (bool disposing)

@@ -102,18 +102,18 @@ namespace WindowsInstaller
 				
 				// On WiX mode, visual studio installer manages analytics and therefore enables them only if "dnt" was NOT specified
 				// On standalone bootstrapper mode, we initialize telemetry
-				var analyticsEnabled = Utilities.DisableAnalytics;
+				var disableAnalytics = Utilities.DisableAnalytics;
 				{
-					AnalyticsEnable analyticsInitialized;
+					AnalyticsEnable analyticsMode;
 					if (Utilities.WixMode)
 						// Wix mode
-						analyticsInitialized = analyticsEnabled ? AnalyticsEnable.Disable : AnalyticsEnable.DoNotChange;
+						analyticsMode = disableAnalytics ? AnalyticsEnable.Disable : AnalyticsEnable.DoNotChange;
 					else
 						// Standalone bootstrapper
-						analyticsInitialized = analyticsEnabled ? AnalyticsEnable.Disable : AnalyticsEnable.Initialize;
+						analyticsMode = disableAnalytics ? AnalyticsEnable.Disable : AnalyticsEnable.Initialize;
 
-					Utilities.DisableAnalytics = analyticsEnabled;
-					Utilities.InitializeInstaller (analyticsInitialized);
+					Utilities.DisableAnalytics = disableAnalytics;
+					Utilities.InitializeInstaller (analyticsMode);
 
 					// Event: Successful launch
 					Analytics.Event ("launchedInstaller");

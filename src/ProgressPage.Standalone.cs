@@ -31,7 +31,7 @@ namespace WindowsInstaller
 
 		public ProgressPage () : base ()
 		{
-			setCurrentItemStatusText = __CurrentItemStatusSetText;
+			setCurrentItemStatusText = SetCurrentItemStatusText;
 			setWizardTitle = SetWizardTitle;
 			InitializeComponent ();
 
@@ -264,7 +264,7 @@ namespace WindowsInstaller
 			wizard.Text = originalWizardTitle;
 		}
 
-		void __CurrentItemStatusSetText (string statusMessage)
+		void SetCurrentItemStatusText (string statusMessage)
 		{
 			DownloadStatus.Text = statusMessage;
 		}
@@ -348,7 +348,7 @@ namespace WindowsInstaller
 			// Installing two softwares it will steps at 50%, three: 33.3%, four: 25%
 			//
 			int increment = 100 / state.NumberOfInstallations;
-			int ni = 0;
+			int currentPercent = 0;
 			string itemName = null;
 			PictureWithOverlay itemIcon = null;
 
@@ -493,10 +493,10 @@ namespace WindowsInstaller
 						itemIcon.InvokeSetError ();
 				}
 
-				ni += increment;
-				if (ni > 100)
-					ni = 100;
-				InstallationProgressChanged (ni);
+				currentPercent += increment;
+				if (currentPercent > 100)
+					currentPercent = 100;
+				InstallationProgressChanged (currentPercent);
 
 				// The first item that still fails after its retries stops the whole run; later
 				// items are left untouched for a user retry.

@@ -42,7 +42,7 @@ namespace WindowsInstaller
 
 		public ProgressPage ()
 		{
-			setCurrentItemStatusText = __CurrentItemStatusSetText;
+			setCurrentItemStatusText = SetCurrentItemStatusText;
 			setWizardTitle = SetWizardTitle;
 
 			InitializeComponent ();
@@ -283,7 +283,7 @@ namespace WindowsInstaller
 			wizard.Text = originalWizardTitle;
 		}
 
-		void __CurrentItemStatusSetText (string statusMessage)
+		void SetCurrentItemStatusText (string statusMessage)
 		{
 			DownloadStatus.Text = statusMessage;
 		}
@@ -398,12 +398,12 @@ namespace WindowsInstaller
 				// The attempt number (1 to 3) is passed to Install. Handlers are attached at the
 				// start of each attempt and removed in finally, so every attempt has exactly one
 				// subscription.
-				int retryCount = 1;
+				int attempt = 1;
 				bool retry;
 				List <Exception> exceptions = null;
 
 				Log.Info ("Installing software item '{0}'", softwareItem.Name);
-				while (retryCount <= 3) {
+				while (attempt <= 3) {
 					softwareItem.InstallationStart += InstallationStarted;
 					softwareItem.StatusUpdate += ItemStatusUpdate;
 
@@ -413,9 +413,9 @@ namespace WindowsInstaller
 					try {
 						softwareItem.InstallationCompleted = false;
 						softwareItem.InstallationFailed = false;
-						result = softwareItem.Install ((uint)retryCount);
+						result = softwareItem.Install ((uint)attempt);
 						// A false result marks the item failed and asks for another pass. Three
-						// false results raise retryCount to 4, which ends the loop.
+						// false results raise the attempt number to 4, which ends the loop.
 						softwareItem.InstallationFailed = retry = !result;
 
 						if (result)
@@ -439,7 +439,7 @@ namespace WindowsInstaller
 						if (exceptions == null)
 							exceptions = new List <Exception> ();
 						exceptions.Add (ex);
-						if (retryCount >= 3) {
+						if (attempt >= 3) {
 							result = false;
 							softwareItem.InstallationFailed = true;
 							installationState.Failure = true;
@@ -459,15 +459,15 @@ namespace WindowsInstaller
 					}
 
 					if (retry) {
-						retryCount++;
-						Log.Info ("Retrying installation (attempt #{0}, {1} to go)", retryCount, 3 - retryCount);
+						attempt++;
+						Log.Info ("Retrying installation (attempt #{0}, {1} to go)", attempt, 3 - attempt);
 					}
 				}
-				// Three false results leave retryCount one past the last attempt.
-				retryCount = Math.Min (retryCount, 3);
+				// Three false results leave the attempt number one past the last attempt.
+				attempt = Math.Min (attempt, 3);
 				// One exception is reported as is, and several are wrapped in an
 				// AggregateException. The format arguments are the item name, then the exception
-				// type for a single exception, then retryCount for the "attempts" templates.
+				// type for a single exception, then the attempt number for the "attempts" templates.
 				if (!result) {
 					Utilities.LogStatus (Reporting.InstallationStatus.Failure);
 
@@ -483,7 +483,7 @@ namespace WindowsInstaller
 					string message;
 					if (exception != null) {
 						string template;
-						bool isFirstAttempt = retryCount <= 1;
+						bool isFirstAttempt = attempt <= 1;
 						var formatParams = new List <object> ();
 						formatParams.Add (softwareItem.Name);
 
@@ -495,13 +495,13 @@ namespace WindowsInstaller
 						}
 
 						if (!isFirstAttempt)
-							formatParams.Add (retryCount);
+							formatParams.Add (attempt);
 						message = String.Format (template, formatParams.ToArray ());
 					} else {
 						message = String.Format (
-							retryCount <= 1 ? WindowsInstaller_ProgressPage.Installation_ErrorDetailNoException : WindowsInstaller_ProgressPage.Installation_ErrorDetailNoExceptionAttempts,
+							attempt <= 1 ? WindowsInstaller_ProgressPage.Installation_ErrorDetailNoException : WindowsInstaller_ProgressPage.Installation_ErrorDetailNoExceptionAttempts,
 							softwareItem.Name,
-							retryCount
+							attempt
 						);
 					}
 					// The message and exception go to the shared ErrorService for later display.

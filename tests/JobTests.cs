@@ -11,7 +11,7 @@ using Xunit;
 namespace WindowsInstaller.Tests
 {
 	/// <summary>
-	/// One test a job of ../shared/JOBS.md, each through the running program.
+	/// One test for each job of the wizard, each through the running program.
 	/// </summary>
 	public class JobTests
 	{
